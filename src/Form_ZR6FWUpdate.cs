@@ -1157,8 +1157,17 @@ namespace ZR6ArchiveUpdate
             }
             else
             {
-                serialPort1.Write("\r");
-                SetTimer1(true);
+                try
+                {
+                    serialPort1.Write("\r");
+                    SetTimer1(true);
+                }
+                catch (Exception ex)
+                {
+                    Program.storeLogData("TX> threw " + ex);
+                    MessageBox.Show("No Response from ZR-6");
+                    CloseThisForm();
+                }
             }
         }
 
