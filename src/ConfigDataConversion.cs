@@ -59,11 +59,11 @@ namespace ZR6ArchiveUpdate
 
             fileName = "";
 
-            // Scans backwards for the last backslash. The scan stops before index 0, so a name
-            // with no backslash, or one only at the start, leaves fileName empty.
+            // Scans backwards for the last directory separator. The scan stops before index 0, so
+            // a name with no separator, or one only at the start, leaves fileName empty.
             for (int i = oldFileName.Length - 1; i > 0; i--)
             {
-                if (oldFileName.Substring(i, 1) == "\\")
+                if (oldFileName[i] == Path.DirectorySeparatorChar)
                 {
                     fileName = oldFileName.Substring(i + 1, oldFileName.Length - i - 1);
                     break;

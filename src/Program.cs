@@ -64,8 +64,8 @@ namespace ZR6ArchiveUpdate
         }
 
         /// <summary>
-        /// Opens help at most once while a viewer is open; the flag is set before the start, so a
-        /// failed start keeps F1 inert until the timer sees a live process.
+        /// Opens help at most once while a viewer is open; a start that gives no process clears the
+        /// flag, so F1 can try again.
         /// </summary>
         public static void InvokeHelp()
         {
@@ -83,6 +83,7 @@ namespace ZR6ArchiveUpdate
                 {
                     m_helpProcess = null;
                 }
+                m_helpWasShown = (m_helpProcess != null);
             }
         }
 
@@ -144,6 +145,7 @@ namespace ZR6ArchiveUpdate
                 {
                     // zr6 versions are three digits from the file name, so "226" or higher allows
                     // 9 libraries; a non-numeric entry falls back to 8.
+                    m_current_firmware_version = Convert.ToDouble(firmwareVersions[0, 1]) / 100;
                     if (Convert.ToDouble(firmwareVersions[0, 1]) > 225)
                     {
                         MAX_LIBRARIES = 9;
@@ -160,8 +162,8 @@ namespace ZR6ArchiveUpdate
 
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                // This flag is never set earlier in Main, so the lesson wizard starts unless
-                // something else sets it first.
+                // SetRegistryKey stores "1" when the user asked not to see the lesson again.
+                m_already_displayed_lesson = "1".Equals(Registry.GetValue("HKEY_CURRENT_USER\\Software\\TalroVo\\ZR6", "Lesson", null));
                 if (m_already_displayed_lesson)
                 {
                     Application.Run(new Form_OpeningScreen(false));
@@ -263,7 +265,7 @@ namespace ZR6ArchiveUpdate
                 strVersion = strFwName = "";
                 // Strips the folder so only the bare name remains, e.g. "C:\app\Hex\ZR6 v231.hex"
                 // becomes "ZR6 v231.hex".
-                String modFileName = fileName.Replace(hexfile_path, "");
+                String modFileName = Path.GetFileName(fileName);
                 if ((i = modFileName.IndexOf(" v")) < 0)
                 {
                     continue;
@@ -402,10 +404,6 @@ namespace ZR6ArchiveUpdate
                     isHighSpeedInConfig = true;
                 }
 
-                // This call makes a log file regardless of the fileLog setting; a "yes" there then
-                // opens a second, newly named file.
-                createLogFile();
-                
                 string[] fileLog = ConfigurationManager.AppSettings.GetValues("fileLog");
                 if ((fileLog != null) && (fileLog.Length > 0))
                 {
