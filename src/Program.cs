@@ -239,13 +239,11 @@ namespace ZR6ArchiveUpdate
             bool bSuccess = false;
             OpenFileDialog ofd = new OpenFileDialog();
 
-            string hexfile_path;
             string[] fileEntries = null;
 
             ofd.InitialDirectory = Directory.GetCurrentDirectory();
             ofd.RestoreDirectory = true;
 
-            hexfile_path = ofd.InitialDirectory + "\\Hex\\";
             try
             {
                 fileEntries = Directory.GetFiles(ofd.InitialDirectory + "\\Hex", "*.hex");
