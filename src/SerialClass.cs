@@ -51,9 +51,10 @@ namespace ZR6ArchiveUpdate
             buffer = "";
             Program.storeLogData("Opening port " + serial.PortName);
             serial.Open();
-            // kill is cleared only after the port has opened, so a failed Open leaves no
-            // dispatcher running.
-            kill.Reset();
+            // A new kill is made only after the port has opened, so a failed Open leaves no
+            // dispatcher running, and a dispatcher of an earlier opening that is still busy in a
+            // listener keeps its own kill, which stays set.
+            kill = new EventWaitHandle(false, EventResetMode.ManualReset);
             thread = new Thread(DataDispatcher);
             thread.Start();
         }
@@ -129,12 +130,13 @@ namespace ZR6ArchiveUpdate
             string str = "";
             for (int i = 0; i < count; i++)
             {
-                // Each byte becomes one char with the same code. The string is then sent through
-                // the port's text encoding.
+                // Each byte becomes one char with the same code, for the log only: the bytes are
+                // sent as they are, since the port's text encoding turns those above 0x7F into '?'.
                 str += (char)data[i + offset];
             }
 
-            Write(str);
+            Program.storeLogData("TX> " + Escape(str));
+            serial.Write(data, offset, count);
         }
 
         public void Flush()
@@ -239,13 +241,16 @@ namespace ZR6ArchiveUpdate
                         dispatch.Reset();
                     }
                 }
+                // Read once, so a listener that leaves on another thread cannot null it between
+                // the check and the call.
+                SerialLineReceivedEventHandler listeners = d;
                 if (data != null)
                 {
-                    if (d != null)
+                    if (listeners != null)
                     {
                         // Listeners run on the dispatcher thread, outside the lock, one line at a
                         // time in arrival order.
-                        d(this, data);
+                        listeners(this, data);
                     }
                 }
             }

@@ -72,10 +72,17 @@ namespace System.IO.Ports
 
         public void Write(string text)
         {
+            byte[] bytes = Encoding.ASCII.GetBytes(text);
+            Write(bytes, 0, bytes.Length);
+        }
+
+        public void Write(byte[] buffer, int offset, int count)
+        {
             if (!m_open)
                 throw new InvalidOperationException("The port is closed.");
-            byte[] bytes = Encoding.ASCII.GetBytes(text);
-            if ((long)write(m_fd, bytes, (IntPtr)bytes.Length) != bytes.Length)
+            byte[] bytes = new byte[count];
+            Array.Copy(buffer, offset, bytes, 0, count);
+            if ((long)write(m_fd, bytes, (IntPtr)count) != count)
                 throw new IOException("Write to " + PortName + " failed.");
         }
 

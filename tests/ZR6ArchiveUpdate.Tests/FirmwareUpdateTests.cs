@@ -86,6 +86,17 @@ namespace ZR6ArchiveUpdate.Tests
         }
 
         [Fact]
+        public void BytesAboveSevenBitsAreWrittenUnchanged()
+        {
+            File.WriteAllText(m_port, "");
+            SerialClass port = new SerialClass { PortName = m_port };
+            port.Open();
+            port.Write(new byte[] { 0x4D, 0x80, 0xFF, 0x0D }, 1, 2);
+            port.Close();
+            Assert.Equal(new byte[] { 0x80, 0xFF }, File.ReadAllBytes(m_port));
+        }
+
+        [Fact]
         public void UpdateFailsWhenNothingAnswers()
         {
             File.WriteAllText(m_port, "");
