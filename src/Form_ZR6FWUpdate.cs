@@ -599,11 +599,15 @@ namespace ZR6ArchiveUpdate
                         serialPort1.Write("A 0\r\n");
                         SetListBoxText("Tx: A 0");
                         break;
-                    // The device rejected the last checksum. The same string is sent again,
-                    // without resending the data lines.
+                    // The device rejected the last checksum and dropped the lines before it, so
+                    // they are sent again from the first line after the last accepted checksum.
                     case "RESEND":
-                        serialPort1.Write(m_ResendChecksumStr + "\r\n");
-                        SetListBoxText("reTx ChkSum: " + m_ResendChecksumStr);
+                        SetTimer3(false);
+                        SetListBoxText("reTx lines of ChkSum: " + m_ResendChecksumStr);
+                        ml_iBlockSize += (int)(m_DestFlashAddress - m_GroupStartAddress);
+                        m_DestFlashAddress = m_GroupStartAddress;
+                        m_NumLinesSent = 0;
+                        WriteLines();
                         break;
                 }
             }
@@ -773,6 +777,7 @@ namespace ZR6ArchiveUpdate
 
             m_Line = new byte[LINE_SIZE * 4];
             m_checkSum = 0;
+            m_GroupStartAddress = m_DestFlashAddress;
             while (ml_iBlockSize > 0)
             {
                 int i = 1;
@@ -1177,6 +1182,10 @@ namespace ZR6ArchiveUpdate
         /// </summary>
         private int m_NumLinesSent = 0;
         private UInt64 m_checkSum = 0;
+        /// <summary>
+        /// Where the lines after the last accepted checksum start, to send them again on RESEND.
+        /// </summary>
+        private UInt32 m_GroupStartAddress = 0;
         private string m_ResendChecksumStr = "";
         private void timer4_Tick(object sender, EventArgs e)
         {

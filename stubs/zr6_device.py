@@ -1,12 +1,13 @@
 #!/usr/bin/env python3
 """Stand-in for the ZR-6 multizone receiver (a device; see README), on a pseudo-terminal.
 
-zr6_device.py PORT [FLASH_FILE] [--boot-loader]
+zr6_device.py PORT [FLASH_FILE] [--boot-loader] [--line-error]
 
 Links the terminal's slave side at PORT and answers as the receiver does: its command prompt
 (the wake-up lines, fld,3 and fld,4, which starts the boot loader) and the boot loader's
 protocol, which erases, takes uuencoded lines into RAM with their checksums, copies RAM to a
 512 KB flash and compares. G 0 T writes that flash to FLASH_FILE and goes back to the receiver.
+--line-error damages one character of the first data line received, as line noise would.
 """
 import os
 import pty
@@ -28,8 +29,8 @@ def sector_of(address):
 
 
 class ZR6:
-    def __init__(self, fd, flash_file, boot_loader):
-        self.fd, self.flash_file = fd, flash_file
+    def __init__(self, fd, flash_file, boot_loader, line_error):
+        self.fd, self.flash_file, self.line_error = fd, flash_file, line_error
         self.flash = bytearray(b"\xff" * FLASH_SIZE)
         self.ram = bytearray(b"\xff" * RAM_SIZE)
         self.start_boot_loader() if boot_loader else self.start_receiver()
@@ -151,6 +152,8 @@ class ZR6:
             if w["done"] >= w["count"]:
                 self.writing = None
             return
+        if self.line_error:
+            line, self.line_error = line[0] + chr(ord(line[1]) ^ 1) + line[2:], False
         values = [(ord(c) - 0x20) & 0x3F for c in line]
         decoded = bytearray()
         for i in range(1, len(values) - 3, 4):
@@ -161,9 +164,9 @@ class ZR6:
 
 
 def main():
-    args = [a for a in sys.argv[1:] if a != "--boot-loader"]
+    args = [a for a in sys.argv[1:] if not a.startswith("--")]
     if not args:
-        sys.exit("usage: zr6_device.py PORT [FLASH_FILE] [--boot-loader]")
+        sys.exit("usage: zr6_device.py PORT [FLASH_FILE] [--boot-loader] [--line-error]")
     port = args[0]
     flash_file = args[1] if len(args) > 1 else "zr6-flash.bin"
     master, slave = pty.openpty()
@@ -172,7 +175,7 @@ def main():
     if os.path.lexists(port):
         os.remove(port)
     os.symlink(os.ttyname(slave), port)
-    device = ZR6(master, flash_file, "--boot-loader" in sys.argv)
+    device = ZR6(master, flash_file, "--boot-loader" in sys.argv, "--line-error" in sys.argv)
     pending = b""
     try:
         while True:

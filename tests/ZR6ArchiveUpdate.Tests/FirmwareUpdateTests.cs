@@ -22,13 +22,13 @@ namespace ZR6ArchiveUpdate.Tests
 
         private string Flash { get { return m_port + ".bin"; } }
 
-        private void StartDevice(bool bootLoader)
+        private void StartDevice(string options)
         {
             string top = Output;
             while (!Directory.Exists(Path.Combine(top, "stubs")))
                 top = Path.GetDirectoryName(top.TrimEnd('/'));
             string args = "\"" + Path.Combine(top, "stubs", "zr6_device.py") + "\" \"" + m_port + "\" \"" + Flash + "\"";
-            m_device = Process.Start(new ProcessStartInfo("python3", args + (bootLoader ? " --boot-loader" : "")) { UseShellExecute = false });
+            m_device = Process.Start(new ProcessStartInfo("python3", args + " " + options) { UseShellExecute = false });
             for (int i = 0; i < 100 && !File.Exists(m_port); i++)
                 Thread.Sleep(50);
         }
@@ -70,7 +70,7 @@ namespace ZR6ArchiveUpdate.Tests
         [Fact]
         public void UpdateWakesTheReceiverAndWritesTheImage()
         {
-            StartDevice(false);
+            StartDevice("");
             Assert.Equal("FIRMWARE UPDATE COMPLETE!", Update(false, m_port));
             AssertFlashHoldsTheImage();
             Assert.Empty(m_messages);
@@ -79,7 +79,16 @@ namespace ZR6ArchiveUpdate.Tests
         [Fact]
         public void RecoveryWritesTheImageToAReceiverInItsBootLoader()
         {
-            StartDevice(true);
+            StartDevice("--boot-loader");
+            Assert.Equal("FIRMWARE UPDATE COMPLETE!", Update(true, m_port));
+            AssertFlashHoldsTheImage();
+            Assert.Empty(m_messages);
+        }
+
+        [Fact]
+        public void LinesWhoseChecksumTheReceiverRejectsAreSentAgain()
+        {
+            StartDevice("--boot-loader --line-error");
             Assert.Equal("FIRMWARE UPDATE COMPLETE!", Update(true, m_port));
             AssertFlashHoldsTheImage();
             Assert.Empty(m_messages);
