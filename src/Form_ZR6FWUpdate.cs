@@ -197,9 +197,8 @@ namespace ZR6ArchiveUpdate
                 }
             }
 
-            // These only read the dialog's check flags. They do not test whether a matching file
-            // was found. If none was found, FileName stays empty and File.Open throws.
-            if (m_openFileDialog1.CheckFileExists && m_openFileDialog1.CheckPathExists)
+            // FileName stays empty when no matching file was found.
+            if (System.IO.File.Exists(m_openFileDialog1.FileName))
             {
                 m_fs = System.IO.File.Open(m_openFileDialog1.FileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
 
@@ -1280,6 +1279,17 @@ namespace ZR6ArchiveUpdate
         private Boolean m_bIsMaxOutProgressBar = false;
         private Boolean m_bZr6InIspMode = false;
         private SerialClass serialPort1 = new SerialClass();
+
+        /// <summary>
+        /// A form that found no firmware file closes, and so is disposed, in its constructor before
+        /// it opens the port: the port is closed when its owner disposes it.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                serialPort1.Close();
+            base.Dispose(disposing);
+        }
 
         //---------------------------------------------
         // form layout

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -21,6 +23,23 @@ namespace ZR6ArchiveUpdate.Tests
         private Process m_device;
 
         private string Flash { get { return m_port + ".bin"; } }
+
+        [DllImport("libc")]
+        private static extern int readlink(string path, byte[] buffer, int size);
+
+        /// <summary>The paths of the files that the test host holds open.</summary>
+        private static List<string> OpenFiles()
+        {
+            List<string> paths = new List<string>();
+            byte[] buffer = new byte[4096];
+            foreach (string fd in Directory.GetFiles("/proc/self/fd"))
+            {
+                int n = readlink(fd, buffer, buffer.Length);
+                if (n > 0)
+                    paths.Add(Encoding.UTF8.GetString(buffer, 0, n));
+            }
+            return paths;
+        }
 
         private void StartDevice(string options)
         {
@@ -92,6 +111,24 @@ namespace ZR6ArchiveUpdate.Tests
             Assert.Equal("FIRMWARE UPDATE COMPLETE!", Update(true, m_port));
             AssertFlashHoldsTheImage();
             Assert.Empty(m_messages);
+        }
+
+        [Fact]
+        public void UpdateFailsWhenHexHoldsNoFirmwareFile()
+        {
+            string hex = Path.Combine(Output, "Hex", "zr6 v231.hex");
+            File.WriteAllText(m_port, "");
+            File.Move(hex, m_port + ".hex");
+            try
+            {
+                Assert.Equal("FIRMWARE UPDATE FAILED!", Update(false, m_port));
+            }
+            finally
+            {
+                File.Move(m_port + ".hex", hex);
+            }
+            Assert.Equal(new[] { "MessageBoxForm: No valid file to download found in current directory", "MessageBoxForm: Invalid Hex File Size" }, m_messages);
+            Assert.DoesNotContain(m_port, OpenFiles());
         }
 
         [Fact]
