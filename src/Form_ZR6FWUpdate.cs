@@ -186,8 +186,10 @@ namespace ZR6ArchiveUpdate
                 }
                 string verstr = filename.Substring(begin, 3);
 
-                // convert version file string to int 
-                verNum = Convert.ToInt16(verstr);
+                // convert version file string to int; a file whose version is not a number, such
+                // as "zr6 v2.hex", is skipped
+                if (!int.TryParse(verstr, out verNum))
+                    continue;
 
                 // save the file name with the highest version number
                 if (verNum > highestVersionNumberInDir)

@@ -268,16 +268,17 @@ namespace ZR6ArchiveUpdate
                 {
                     continue;
                 }                
-                // A name that starts with " v" leaves strVersion empty, and Convert.ToInt16 of an
-                // empty string throws outside any try.
+                // A name that starts with " v" leaves strVersion empty; that, or a version that is
+                // not a number ("2.h" from "zr6 v2.hex"), skips the file.
                 if (i > 0)
                 {
                     // Takes exactly three characters after " v": "TsPro v104.hex" gives "104" and
-                    // "TsPro"; a name shorter than that throws here.
+                    // "TsPro"; a shorter version takes part of ".hex" with it.
                     strVersion = modFileName.Substring(i + 2, 3);
                     strFwName = modFileName.Substring(0, i);
                 }
-                version = Convert.ToInt16(strVersion);
+                if (!int.TryParse(strVersion, out version))
+                    continue;
                 // Names match without case, so "ZR6" matches "zr6"; only a larger number replaces
                 // the stored version.
                 for (int j = 0; j < firmwareVersions.Length / 2; j++)

@@ -14,7 +14,7 @@ namespace ZR6ArchiveUpdate.Tests
             List<string> shown = new List<string>();
             string before = Directory.GetCurrentDirectory();
             Directory.SetCurrentDirectory(folder);
-            using (Gui.CloseEach(f => f is Form_OpeningScreen || f is LessonWizardStart, shown))
+            using (Gui.CloseEach(f => true, shown))
                 typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             Directory.SetCurrentDirectory(before);
             return shown;
@@ -25,7 +25,7 @@ namespace ZR6ArchiveUpdate.Tests
         {
             string folder = Path.Combine(Path.GetTempPath(), "zr6-start-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(folder, "Hex"));
-            foreach (string name in new[] { "ZR6 v226.hex", "zr6 v231.hex", "TsPro v104.hex", "TsPro v101.hex", "soloMd v102.hex", "readme.hex" })
+            foreach (string name in new[] { "ZR6 v226.hex", "zr6 v231.hex", "TsPro v104.hex", "TsPro v101.hex", "soloMd v102.hex", "readme.hex", "zr6 v2.hex" })
                 File.WriteAllText(Path.Combine(folder, "Hex", name), "");
 
             Program.SetRegistryKey(true);
