@@ -32,8 +32,8 @@ namespace ZR6ArchiveUpdate
 
         /// <summary>
         /// Returns true with newFileName equal to oldFileName when no conversion is needed. Returns
-        /// false only when no file name part can be found. newFileName names the Temp copy only
-        /// after a full conversion.
+        /// false when no file name part can be found or a record is too short for its fields.
+        /// newFileName names the Temp copy only after a full conversion.
         /// </summary>
         public static bool ConvertConfigData(string oldFileName, out string newFileName, double currentVersion)
         {
@@ -97,22 +97,34 @@ namespace ZR6ArchiveUpdate
 
             // Order matters: the old fields must be read before they are mapped, and the new
             // records must be written before the end record. After that come the copied trailing
-            // lines.
-            ReadFile(oldFileName);
-            CopyOldToNewStructure();
-            ConvertNewStructureToHEX();
+            // lines. A record too short for its fields stops the conversion: the new file is
+            // closed all the same, and the archive is not converted.
+            try
+            {
+                ReadFile(oldFileName);
+                CopyOldToNewStructure();
+                ConvertNewStructureToHEX();
 
-            // This end record must come after all 16 data records. NeedToConvert and
-            // WriteTheRestofFile both find the memory image's end by this exact text.
-            writer.WriteLine(":00000001FF"); // the EOF record
+                // This end record must come after all 16 data records. NeedToConvert and
+                // WriteTheRestofFile both find the memory image's end by this exact text.
+                writer.WriteLine(":00000001FF"); // the EOF record
 
-            WriteTheRestofFile(oldFileName, writer);
+                WriteTheRestofFile(oldFileName, writer);
+            }
+            catch (Exception e)
+            {
+                Program.writeToLog("Exception in ConfigDataConversion: " + e.Message);
+                newFileName = oldFileName;
+                return false;
+            }
+            finally
+            {
+                writer.Close();
+                writer.Dispose();
 
-            writer.Close();
-            writer.Dispose();
-
-            newHexFileStrm.Close();
-            newHexFileStrm.Dispose();
+                newHexFileStrm.Close();
+                newHexFileStrm.Dispose();
+            }
 
             newFileName = newPath + fileName;
 
@@ -123,7 +135,7 @@ namespace ZR6ArchiveUpdate
         /// <summary>
         /// Reads the 8 data records of the old layout in file order. Fields run across record
         /// boundaries, so each record's position is tracked by hand. A shorter record or file makes
-        /// Substring or ReadLine fail, and that is not caught here.
+        /// Substring or ReadLine fail, and that is caught by the caller.
         /// </summary>
         public static void ReadFile(string inFileName)
         {
@@ -132,8 +144,11 @@ namespace ZR6ArchiveUpdate
             int index = 0;
             ushort value = 0;
 
+            // The records are read into memory and the file is closed at once, so a record too
+            // short for its fields, which stops the reading below, leaves no file open.
             FileStream inHexFileStrm = new FileStream(inFileName, FileMode.Open, FileAccess.Read);
-            StreamReader reader = new StreamReader(inHexFileStrm);
+            StringReader reader = new StringReader(new StreamReader(inHexFileStrm).ReadToEnd());
+            inHexFileStrm.Close();
 
             // Hex records look like ":LLAAAATT...", so the data always starts at character 9: ':'
             // plus 2 length, 4 address and 2 type digits.

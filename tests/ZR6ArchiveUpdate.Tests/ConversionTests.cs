@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 namespace ZR6ArchiveUpdate.Tests
@@ -82,7 +83,7 @@ namespace ZR6ArchiveUpdate.Tests
         }
 
         [Fact]
-        public void OnlyAnOldArchiveWithAFolderUnderNewFirmwareIsConverted()
+        public void OnlyAWholeOldArchiveWithAFolderUnderNewFirmwareIsConverted()
         {
             string old = OldArchive("old.zrcfg"), newFile;
             Assert.True(ConfigDataConversion.ConvertConfigData(old, out newFile, 1.99));
@@ -93,6 +94,12 @@ namespace ZR6ArchiveUpdate.Tests
             Assert.True(ConfigDataConversion.ConvertConfigData(converted, out newFile, 2.31));
             Assert.Equal(converted, newFile);
             File.Delete(converted);
+
+            string damaged = Path.Combine(m_folder, "damaged.zrcfg");
+            File.WriteAllLines(damaged, Enumerable.Repeat(":0400000001020304F2", 8).Concat(new[] { ":00000001FF" }));
+            Assert.False(ConfigDataConversion.ConvertConfigData(damaged, out newFile, 2.31));
+            Assert.Equal(damaged, newFile);
+            File.Delete(Path.Combine(Application.StartupPath, "data", "Temp", "damaged.zrcfg"));
 
             string before = Directory.GetCurrentDirectory();
             Directory.SetCurrentDirectory(m_folder);
