@@ -31,26 +31,32 @@ namespace ZR6ArchiveUpdate
             {            
                 FileStream fs = new FileStream(m_filename, FileMode.Append, FileAccess.Write);
                 StreamWriter fp = new StreamWriter(fs);
-                if (useDate == true)
+                // Closed even when the write fails, so the file is not left open.
+                try
                 {
-                    DateTime t = DateTime.Now;
-                    // Builds a fixed timestamp such as "2024/03/05 09:07:02.045; " no matter the
-                    // culture.
-                    string str = string.Format("{0:0000}/", t.Year);
-                    str = str + String.Format("{0:00}/", t.Month);
-                    str = str + String.Format("{0:00} ", t.Day);
-                    str = str + String.Format("{0:00}:", t.Hour);
-                    str = str + String.Format("{0:00}:", t.Minute);
-                    str = str + String.Format("{0:00}.", t.Second);
-                    str = str + String.Format("{0:000}; ", t.Millisecond);
-                    fp.WriteLine(str + text);
+                    if (useDate == true)
+                    {
+                        DateTime t = DateTime.Now;
+                        // Builds a fixed timestamp such as "2024/03/05 09:07:02.045; " no matter
+                        // the culture.
+                        string str = string.Format("{0:0000}/", t.Year);
+                        str = str + String.Format("{0:00}/", t.Month);
+                        str = str + String.Format("{0:00} ", t.Day);
+                        str = str + String.Format("{0:00}:", t.Hour);
+                        str = str + String.Format("{0:00}:", t.Minute);
+                        str = str + String.Format("{0:00}.", t.Second);
+                        str = str + String.Format("{0:000}; ", t.Millisecond);
+                        fp.WriteLine(str + text);
+                    }
+                    else
+                    {
+                        fp.WriteLine (text) ;
+                    }
                 }
-                else
+                finally
                 {
-                    fp.WriteLine (text) ;
+                    fp.Close();
                 }
-                
-                fp.Close();
             }
         }
     }

@@ -186,17 +186,21 @@ namespace ZR6ArchiveUpdate
             }
 
             // Closes the help viewer with the tool; a process that already ended or cannot be
-            // reached is ignored.
-            if ((m_helpProcess != null) && (m_helpProcess.HasExited == false))
+            // reached is ignored. The field is read once, since the timer may clear it meanwhile.
+            Process helpProcess = m_helpProcess;
+            if ((helpProcess != null) && (helpProcess.HasExited == false))
             {
                 try
                 {
-                    m_helpProcess.CloseMainWindow();
+                    helpProcess.CloseMainWindow();
                 }
                 catch (System.Exception)
                 {
                 }
             }
+            // Only the local holds the timer: without this a release build may collect it while
+            // the program runs, and F1 would then open help once only.
+            GC.KeepAlive(timer);
         }
 
         public static void SetRegistryKey(bool set)
