@@ -160,7 +160,10 @@ namespace ZR6ArchiveUpdate
             // get current directory name and all file name in this directory
             m_openFileDialog1.InitialDirectory = System.IO.Directory.GetCurrentDirectory();
             m_openFileDialog1.RestoreDirectory = true;
-            m_ZR6FilesInDirectory = System.IO.Directory.GetFiles(m_openFileDialog1.InitialDirectory + "\\Hex", "zr6 v*.hex");
+            // No Hex folder finds no file, as an empty one does.
+            m_ZR6FilesInDirectory = new string[0];
+            if (System.IO.Directory.Exists(m_openFileDialog1.InitialDirectory + "\\Hex"))
+                m_ZR6FilesInDirectory = System.IO.Directory.GetFiles(m_openFileDialog1.InitialDirectory + "\\Hex", "zr6 v*.hex");
 
             // check file name by file name untile we find a match, which that match file 
             // file name must starts with "ZR6" and ends with ".HEX" and the version number

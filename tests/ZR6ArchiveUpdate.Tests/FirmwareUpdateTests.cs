@@ -114,18 +114,18 @@ namespace ZR6ArchiveUpdate.Tests
         }
 
         [Fact]
-        public void UpdateFailsWhenHexHoldsNoFirmwareFile()
+        public void UpdateFailsWithoutAFirmwareFile()
         {
-            string hex = Path.Combine(Output, "Hex", "zr6 v231.hex");
+            string hex = Path.Combine(Output, "Hex");
             File.WriteAllText(m_port, "");
-            File.Move(hex, m_port + ".hex");
+            Directory.Move(hex, m_port + ".hex");
             try
             {
                 Assert.Equal("FIRMWARE UPDATE FAILED!", Update(false, m_port));
             }
             finally
             {
-                File.Move(m_port + ".hex", hex);
+                Directory.Move(m_port + ".hex", hex);
             }
             Assert.Equal(new[] { "MessageBoxForm: No valid file to download found in current directory", "MessageBoxForm: Invalid Hex File Size" }, m_messages);
             Assert.DoesNotContain(m_port, OpenFiles());
