@@ -361,9 +361,6 @@ namespace ZR6ArchiveUpdate
             reader.Close();
             reader.Dispose();
 
-            inHexFileStrm.Close();
-            inHexFileStrm.Dispose();
-
         }
 
         /// <summary>
