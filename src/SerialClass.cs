@@ -18,15 +18,15 @@ namespace ZR6ArchiveUpdate
         private EventWaitHandle dispatch = new EventWaitHandle(false, EventResetMode.ManualReset);
         private EventWaitHandle kill = new EventWaitHandle(false, EventResetMode.ManualReset);
 
-        private SerialLineReceivedEventHandler d;
+        private SerialLineReceivedEventHandler lineReceived;
 
         public event SerialLineReceivedEventHandler LineReceived
         {
             // Synchronized locks on this, the same lock used around the queue and buffer.
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { d += value; }
+            add { lineReceived += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { d -= value; }
+            remove { lineReceived -= value; }
         }
 
         private string Escape(string raw)
@@ -120,8 +120,7 @@ namespace ZR6ArchiveUpdate
 
         public void Write(string line)
         {
-            string duh = Escape(line);
-            Program.storeLogData("TX> " + duh);
+            Program.storeLogData("TX> " + Escape(line));
             serial.Write(line);
         }
 
@@ -196,8 +195,7 @@ namespace ZR6ArchiveUpdate
                                 {
                                     string data = buffer;
                                     buffer = "";
-                                    string duh = Escape(data);
-                                    Program.storeLogData("RX> " + duh);
+                                    Program.storeLogData("RX> " + Escape(data));
                                     lines.Add(data);   // enqueue received data
                                     dispatch.Set();    // allows dispatching
                                 }
@@ -243,7 +241,7 @@ namespace ZR6ArchiveUpdate
                 }
                 // Read once, so a listener that leaves on another thread cannot null it between
                 // the check and the call.
-                SerialLineReceivedEventHandler listeners = d;
+                SerialLineReceivedEventHandler listeners = lineReceived;
                 if (data != null)
                 {
                     if (listeners != null)
