@@ -390,7 +390,7 @@ namespace ZR6ArchiveUpdate
         {
             // Each nibble is masked to 4 bits and shifted, so "3F" gives (3 << 4) | 15 = 0x3F =
             // 63. A character that is not a hex digit counts as 0.
-            return (byte)(((((byte)ConvertByteHexToDec(high)) & 0xF) << 4) | (((byte)ConvertByteHexToDec(low)) & 0xF));
+            return (byte)(((ConvertByteHexToDec(high) & 0xF) << 4) | (ConvertByteHexToDec(low) & 0xF));
         }
         private bool IsChecksumOK(byte[] buffer, int len)
         {
@@ -517,7 +517,7 @@ namespace ZR6ArchiveUpdate
                                 SetTimer3(false);
                                 m_Line = null;
                                 GC.Collect();
-                                if (ml_iBlockSize > 0)
+                                if (m_iBlockSize > 0)
                                     WriteLines();
                                 else
                                     PrepareFlashSectors(m_SectorNumber, m_SectorNumber);
@@ -591,7 +591,7 @@ namespace ZR6ArchiveUpdate
                             m_FlashAddress += (UInt32)m_BlockSizeToBeDownloaded;
                             m_SectorCnt += m_BlockSizeToBeDownloaded;
                             m_DestFlashAddress = m_FlashAddress;
-                            ml_iBlockSize = (int)(m_uiAddressEnd - m_FlashAddress);
+                            m_iBlockSize = (int)(m_uiAddressEnd - m_FlashAddress);
                             downloadState = eDownloadState.WRITE_TO_RAM_STATE;
                             DownloadBlockOfSector();
                         }
@@ -608,7 +608,7 @@ namespace ZR6ArchiveUpdate
                     case "RESEND":
                         SetTimer3(false);
                         SetListBoxText("reTx lines of ChkSum: " + m_ResendChecksumStr);
-                        ml_iBlockSize += (int)(m_DestFlashAddress - m_GroupStartAddress);
+                        m_iBlockSize += (int)(m_DestFlashAddress - m_GroupStartAddress);
                         m_DestFlashAddress = m_GroupStartAddress;
                         m_NumLinesSent = 0;
                         WriteLines();
@@ -730,7 +730,7 @@ namespace ZR6ArchiveUpdate
 
             // This counts the bytes from the sector start to the end of the image. It is zero or
             // negative when the sector starts at or past the image end.
-            ml_iBlockSize = (int)(m_uiAddressEnd - m_DestFlashAddress);
+            m_iBlockSize = (int)(m_uiAddressEnd - m_DestFlashAddress);
 
             DownloadBlockOfSector();
         }
@@ -739,18 +739,18 @@ namespace ZR6ArchiveUpdate
             // A sector is finished once its byte count reaches the sector size or no image data is
             // left. Then the next lower sector is started. Sectors are programmed from the highest
             // down to sector 0.
-            if ((m_SectorCnt < m_SectorSize) && (ml_iBlockSize != 0))
+            if ((m_SectorCnt < m_SectorSize) && (m_iBlockSize != 0))
             {
-                ml_iBlockSize = (int)(m_uiAddressEnd - m_DestFlashAddress);
-                if (ml_iBlockSize > MAX_BLOCK_SIZE)
-                    ml_iBlockSize = MAX_BLOCK_SIZE;
+                m_iBlockSize = (int)(m_uiAddressEnd - m_DestFlashAddress);
+                if (m_iBlockSize > MAX_BLOCK_SIZE)
+                    m_iBlockSize = MAX_BLOCK_SIZE;
                 // The block size is rounded up to a multiple of 4. For example, 4095 becomes 4096
                 // and 10 becomes 12. The extra bytes are read from m_MemImage, which holds zeros
                 // wherever the hex file wrote nothing.
-                if (ml_iBlockSize % 4 != 0)
-                    ml_iBlockSize += (4 - ml_iBlockSize % 4);
+                if (m_iBlockSize % 4 != 0)
+                    m_iBlockSize += (4 - m_iBlockSize % 4);
 
-                m_BlockSizeToBeDownloaded = ml_iBlockSize;
+                m_BlockSizeToBeDownloaded = m_iBlockSize;
                 SendWriteToRAMIspCommand();
             }
             else
@@ -762,7 +762,7 @@ namespace ZR6ArchiveUpdate
         }
         private void SendWriteToRAMIspCommand()
         {
-            string strCommand = "W " + Convert.ToString(TOP_OF_ISP_RAM) + " " + Convert.ToString(ml_iBlockSize);
+            string strCommand = "W " + Convert.ToString(TOP_OF_ISP_RAM) + " " + Convert.ToString(m_iBlockSize);
             try
             {
                 serialPort1.Write(strCommand + "\r\n");
@@ -782,22 +782,22 @@ namespace ZR6ArchiveUpdate
             m_Line = new byte[LINE_SIZE * 4];
             m_checkSum = 0;
             m_GroupStartAddress = m_DestFlashAddress;
-            while (ml_iBlockSize > 0)
+            while (m_iBlockSize > 0)
             {
                 int i = 1;
                 int Counter = 0;
-                while ((Counter < LINE_SIZE) && (ml_iBlockSize > 0))
+                while ((Counter < LINE_SIZE) && (m_iBlockSize > 0))
                 {
                     UInt32 dataValue = 0;
                     for (j = 0; j < 3; j++)
                     {
                         byte data;
-                        if ((ml_iBlockSize > 0) && (m_uiAddressEnd - m_DestFlashAddress) != 0)
+                        if ((m_iBlockSize > 0) && (m_uiAddressEnd - m_DestFlashAddress) != 0)
                         {
                             data = m_MemImage[m_DestFlashAddress];
                             m_DestFlashAddress++;
                             Counter++;
-                            ml_iBlockSize--;
+                            m_iBlockSize--;
                         }
                         else
                         {
@@ -849,7 +849,7 @@ namespace ZR6ArchiveUpdate
                 // A checksum is sent after every 20 lines and also at the end of the block. The
                 // device answers "OK" when the sum matches and "RESEND" when it does not.
                 // m_NumLinesSent goes back to 0 only in the "OK" handler.
-                if ((m_NumLinesSent == 20) || (ml_iBlockSize == 0))
+                if ((m_NumLinesSent == 20) || (m_iBlockSize == 0))
                 {
                     SendCheckSum();
                     SetTimer3(true);
@@ -1275,7 +1275,7 @@ namespace ZR6ArchiveUpdate
         private int m_SectorSize = 0;
         private int m_SectorCnt = 0;
         private UInt32 m_DestFlashAddress = 0;
-        private int ml_iBlockSize = 0;
+        private int m_iBlockSize = 0;
         private int m_BlockSizeToBeDownloaded = 0;
         private UInt32 m_FlashAddress = 0;
         private Byte[] m_Line = new Byte[LINE_SIZE * 4];
