@@ -264,7 +264,6 @@ namespace ZR6ArchiveUpdate
                 string strVersion = string.Empty;
                 string strFwName = "";
                 int i = 0;
-                strVersion = strFwName = "";
                 // Strips the folder so only the bare name remains, e.g. "C:\app\Hex\ZR6 v231.hex"
                 // becomes "ZR6 v231.hex".
                 String modFileName = Path.GetFileName(fileName);
@@ -308,7 +307,7 @@ namespace ZR6ArchiveUpdate
             return bSuccess;            
         }
 
-        public static bool isVersionUpdateToDate(string device, string version)
+        public static bool isVersionUpToDate(string device, string version)
         {
             // The device reports "solo6md" while the files are named "soloMd", so both map to the
             // same row.

@@ -48,14 +48,14 @@ namespace ZR6ArchiveUpdate.Tests
         {
             Program.firmwareVersions = new[,] { { "zr6", "231" }, { "TsPro", "104" }, { "soloMd", "102" }, { "solo6ir", "0" } };
 
-            Assert.False(Program.isVersionUpdateToDate("ZR6", "230"));
-            Assert.True(Program.isVersionUpdateToDate("zr6", "231"));
-            Assert.True(Program.isVersionUpdateToDate("TsPro", "105"));
-            Assert.False(Program.isVersionUpdateToDate("solo6md", "101"));
+            Assert.False(Program.isVersionUpToDate("ZR6", "230"));
+            Assert.True(Program.isVersionUpToDate("zr6", "231"));
+            Assert.True(Program.isVersionUpToDate("TsPro", "105"));
+            Assert.False(Program.isVersionUpToDate("solo6md", "101"));
             Assert.Equal(2, Program.m_keypad_index);
-            Assert.True(Program.isVersionUpdateToDate("solo6md", "102"));
-            Assert.False(Program.isVersionUpdateToDate("zr6", "two"));
-            Assert.False(Program.isVersionUpdateToDate("zr7", "999"));
+            Assert.True(Program.isVersionUpToDate("solo6md", "102"));
+            Assert.False(Program.isVersionUpToDate("zr6", "two"));
+            Assert.False(Program.isVersionUpToDate("zr7", "999"));
         }
 
         [Fact]
