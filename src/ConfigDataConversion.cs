@@ -106,10 +106,10 @@ namespace ZR6ArchiveUpdate
                 ConvertNewStructureToHEX();
 
                 // This end record must come after all 16 data records. NeedToConvert and
-                // WriteTheRestofFile both find the memory image's end by this exact text.
+                // WriteTheRestOfFile both find the memory image's end by this exact text.
                 writer.WriteLine(":00000001FF"); // the EOF record
 
-                WriteTheRestofFile(oldFileName, writer);
+                WriteTheRestOfFile(oldFileName, writer);
             }
             catch (Exception e)
             {
@@ -368,24 +368,16 @@ namespace ZR6ArchiveUpdate
         /// </summary>
         private static char HexToChar(string hexString)
         {
-            int num = Convert.ToInt32(hexString, 16);
-             char c = (char)num;
-             return c;
+            return (char)Convert.ToInt32(hexString, 16);
         }
 
         /// <summary>
         /// Gives two lowercase hex digits for values up to 255. GenerateAHexRecord uppercases the
         /// whole record afterwards.
         /// </summary>
-        public static string CharToHex(char asciiString)
+        public static string CharToHex(char ch)
         {
-            string hex = "";
-
-            int c = asciiString;
-
-            hex += string.Format("{0:x2}", Convert.ToUInt32(c.ToString()));
-
-            return hex;
+            return string.Format("{0:x2}", (int)ch);
         }
 
         /// <summary>
@@ -394,7 +386,7 @@ namespace ZR6ArchiveUpdate
         /// </summary>
         static void InitNewStructure()
         {
-            for (int i = 0; i <= 18; i++)
+            for (int i = 0; i <= nvmData_new.MAX_ZONES_PER_SYS; i++)
             {
                 nvmData_new.zone_base_status[i]       = (char)8;
                 nvmData_new.zone_treble_status[i]     = (char)8;
@@ -403,12 +395,12 @@ namespace ZR6ArchiveUpdate
                 nvmData_new.source_preamp_gain[i]     = (char)0;
             }
 
-            for (int i = 0; i <= 18; i++)
+            for (int i = 0; i <= nvmData_new.MAX_ZONES_PER_SYS; i++)
             {
                 nvmData_new.max_zone_volume[i] = (char)100;
             }
 
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < nvmData_new.MAX_UNITS; i++)
             {
                 nvmData_new.link_mode_flags[i] = HexToChar("00");
                 nvmData_new.page_mode_flags[i] = HexToChar("FF");
@@ -426,7 +418,7 @@ namespace ZR6ArchiveUpdate
             nvmData_new.unit_mac_id = HexToChar("80"); // EEPROM byte can never be 0
             nvmData_new.page_volume = HexToChar("60"); // EEPROM byte can never be 0
 
-            for (int i = 0; i <= 6; i++)
+            for (int i = 0; i <= nvmData_new.MAX_SOURCES; i++)
             {
                 nvmData_new.source_name_index[i] = (char)0;
             }
@@ -434,7 +426,7 @@ namespace ZR6ArchiveUpdate
 
         static void SetDefaultPresetsEErom()
         {
-            for (int i = 0; i < 20; i++) nvmData_new.am_fm_presets[i] = (ushort)0x24AE;
+            for (int i = 0; i < nvmData_new.MAX_PRESETS; i++) nvmData_new.am_fm_presets[i] = 0x24AE;
 
             nvmData_new.next_preset = Convert.ToChar(0);
             nvmData_new.preset_used = Convert.ToChar(0);
@@ -450,7 +442,7 @@ namespace ZR6ArchiveUpdate
             InitNewStructure();
 
             // copy old data that exists in new locations of the structure
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < nvmData_old.MAX_PRESETS; i++)
             {
                 nvmData_new.am_fm_presets[i] = nvmData_old.am_fm_presets[i];
             }
@@ -464,42 +456,42 @@ namespace ZR6ArchiveUpdate
 
             nvmData_new.page_volume = nvmData_old.page_volume;
 
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < nvmData_new.MAX_UNITS; i++)
             {
                 nvmData_new.link_mode_flags[i] = nvmData_old.link_mode_flags[i];
             }
 
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < nvmData_new.MAX_UNITS; i++)
             {
                 nvmData_new.page_mode_flags[i] = nvmData_old.page_mode_flags[i];
             }
 
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < nvmData_new.MAX_UNITS; i++)
             {
                 nvmData_new.party_mode_flags[i] = nvmData_old.party_mode_flags[i];
             }
 
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < nvmData_old.NUMBER_OF_ZONES; i++)
             {
                 nvmData_new.zone_base_status[i] = nvmData_old.zone_base_status[i];
             }
 
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < nvmData_old.NUMBER_OF_ZONES; i++)
             {
                 nvmData_new.zone_treble_status[i] = nvmData_old.zone_treble_status[i];
             }
 
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < nvmData_old.NUMBER_OF_ZONES; i++)
             {
                 nvmData_new.zone_loudness_status[i] = nvmData_old.zone_loudness_status[i];
             }
 
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < nvmData_old.NUMBER_OF_ZONES; i++)
             {
                 nvmData_new.zone_default_volume[i] = nvmData_old.zone_default_volume[i];
             }
 
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < nvmData_old.NUMBER_OF_ZONES; i++)
             {
                 nvmData_new.source_preamp_gain[i] = nvmData_old.source_preamp_gain[i];
             }
@@ -510,7 +502,7 @@ namespace ZR6ArchiveUpdate
             nvmData_new.zone5_preout_fixed[0] = nvmData_old.zone5_preout_fixed;
             nvmData_new.zone6_preout_fixed[0] = nvmData_old.zone6_preout_fixed;
 
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < nvmData_old.NUMBER_OF_ZONES; i++)
             {
                 nvmData_new.source_name_index[i] = nvmData_old.source_name_index[i];
             }
@@ -533,8 +525,6 @@ namespace ZR6ArchiveUpdate
         {
             string tmp, line;
 
-            string buf = string.Empty;
-            string output = string.Empty;
             int recordNum = 0;
 
             line = "";
@@ -578,7 +568,7 @@ namespace ZR6ArchiveUpdate
             line += tmp;
 
             // First record: 2 + 1 + 1 + 3×3 + 3 = 16 bytes.
-            output = GenerateAHexRecord(line, recordNum++);
+            GenerateAHexRecord(line, recordNum++);
 
             line = "";
             tmp = UInt16ToHexstring(nvmData_new.current_fm_channel_old);
@@ -593,7 +583,7 @@ namespace ZR6ArchiveUpdate
                 line += tmp;
             }
 
-            output = GenerateAHexRecord(line, recordNum++);
+            GenerateAHexRecord(line, recordNum++);
 
             line = "";
             for (int i = 6; i < 14; i++)
@@ -602,7 +592,7 @@ namespace ZR6ArchiveUpdate
                 line += tmp;
             }
 
-            output = GenerateAHexRecord(line, recordNum++);
+            GenerateAHexRecord(line, recordNum++);
 
             line = "";
             for (int i = 14; i < 20; i++)
@@ -620,7 +610,7 @@ namespace ZR6ArchiveUpdate
             tmp = CharToHex(nvmData_new.page_mode_flags[0]);
             line += tmp;
 
-            output = GenerateAHexRecord(line, recordNum++);
+            GenerateAHexRecord(line, recordNum++);
 
             line = "";
             for (int i = 1; i < 3; i++)
@@ -647,7 +637,7 @@ namespace ZR6ArchiveUpdate
                 line += tmp;
             }
 
-            output = GenerateAHexRecord(line, recordNum++);
+            GenerateAHexRecord(line, recordNum++);
 
             line = "";
             for (int i = 8; i < 19; i++)
@@ -662,7 +652,7 @@ namespace ZR6ArchiveUpdate
                 line += tmp;
             }
 
-            output = GenerateAHexRecord(line, recordNum++);
+            GenerateAHexRecord(line, recordNum++);
 
             line = "";
             for (int i = 5; i < 19; i++)
@@ -677,7 +667,7 @@ namespace ZR6ArchiveUpdate
                 line += tmp;
             }
 
-            output = GenerateAHexRecord(line, recordNum++);
+            GenerateAHexRecord(line, recordNum++);
 
             line = "";
 
@@ -687,7 +677,7 @@ namespace ZR6ArchiveUpdate
                 line += tmp;
             }
 
-            output = GenerateAHexRecord(line, recordNum++);
+            GenerateAHexRecord(line, recordNum++);
 
             line = "";
 
@@ -703,7 +693,7 @@ namespace ZR6ArchiveUpdate
                 line += tmp;
             }
 
-            output = GenerateAHexRecord(line, recordNum++);
+            GenerateAHexRecord(line, recordNum++);
 
             line = "";
 
@@ -719,7 +709,7 @@ namespace ZR6ArchiveUpdate
                 line += tmp;
             }
 
-            output = GenerateAHexRecord(line, recordNum++);
+            GenerateAHexRecord(line, recordNum++);
 
             line = "";
             for (int i = 12; i < 19; i++)
@@ -739,7 +729,7 @@ namespace ZR6ArchiveUpdate
                 tmp = CharToHex(nvmData_new.max_zone_volume[i]);
                 line += tmp;
             }
-            output = GenerateAHexRecord(line, recordNum++);
+            GenerateAHexRecord(line, recordNum++);
 
             line = "";
             for (int i = 2; i < 18; i++)
@@ -747,7 +737,7 @@ namespace ZR6ArchiveUpdate
                 tmp = CharToHex(nvmData_new.max_zone_volume[i]);
                 line += tmp;
             }
-            output = GenerateAHexRecord(line, recordNum++);
+            GenerateAHexRecord(line, recordNum++);
 
             line = "";
             for (int i = 18; i < 19; i++)
@@ -760,7 +750,6 @@ namespace ZR6ArchiveUpdate
             // 2-byte checksum and 6 zero bytes, which makes 16.
             foreach (char c in newVersion)
             {
-                int ic = (int)c;
                 tmp = CharToHex(c);
                 line += tmp;
             }
@@ -774,7 +763,7 @@ namespace ZR6ArchiveUpdate
             {
                 line += "00";
             }
-            output = GenerateAHexRecord(line, recordNum++);
+            GenerateAHexRecord(line, recordNum++);
 
             // The three records that follow are all zeros, filling the layout up to address
             // 0x00F0.
@@ -783,21 +772,21 @@ namespace ZR6ArchiveUpdate
             {
                 line += "00";
             }
-            output = GenerateAHexRecord(line, recordNum++);
+            GenerateAHexRecord(line, recordNum++);
 
             line = "";
             for (int i = 22; i < 38; i++)
             {
                 line += "00";
             }
-            output = GenerateAHexRecord(line, recordNum++);
+            GenerateAHexRecord(line, recordNum++);
 
             line = "";
             for (int i = 38; i < 54; i++)
             {
                 line += "00";
             }
-            output = GenerateAHexRecord(line, recordNum++);
+            GenerateAHexRecord(line, recordNum++);
         }
 
         /// <summary>
@@ -931,7 +920,7 @@ namespace ZR6ArchiveUpdate
         /// non-empty line after it. If the old file has no end record, nothing is appended. Errors
         /// are logged and never thrown.
         /// </summary>
-        static void WriteTheRestofFile(string oldFile, StreamWriter writer)
+        static void WriteTheRestOfFile(string oldFile, StreamWriter writer)
         {
             FileStream inHexFileStrm = null;
             StreamReader reader = null;
