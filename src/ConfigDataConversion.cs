@@ -146,9 +146,7 @@ namespace ZR6ArchiveUpdate
 
             // The records are read into memory and the file is closed at once, so a record too
             // short for its fields, which stops the reading below, leaves no file open.
-            FileStream inHexFileStrm = new FileStream(inFileName, FileMode.Open, FileAccess.Read);
-            StringReader reader = new StringReader(new StreamReader(inHexFileStrm).ReadToEnd());
-            inHexFileStrm.Close();
+            StringReader reader = new StringReader(File.ReadAllText(inFileName));
 
             // Hex records look like ":LLAAAATT...", so the data always starts at character 9: ':'
             // plus 2 length, 4 address and 2 type digits.
